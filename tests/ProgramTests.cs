@@ -11,6 +11,8 @@ namespace SetWordMetadata.Tests
 {
     public class ProgramTests : IDisposable
     {
+        private static readonly DateTime LastWriteTime = new DateTime(2020, 1, 2, 3, 4, 5);
+
         private readonly string folder = Directory.CreateTempSubdirectory().FullName;
 
         public void Dispose() => Directory.Delete(folder, true);
@@ -38,7 +40,7 @@ namespace SetWordMetadata.Tests
                         new Company("Old Company"), new Manager("Old Manager"));
                 }
             }
-            File.SetLastWriteTime(path, new DateTime(2020, 1, 2, 3, 4, 5));
+            File.SetLastWriteTime(path, LastWriteTime);
             return path;
         }
 
@@ -59,7 +61,7 @@ namespace SetWordMetadata.Tests
             Assert.Contains(Path.Combine(folder, "sub", "b.docx"), files);
             foreach (string wf in files)
             {
-                Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), File.GetLastWriteTime(wf));
+                Assert.Equal(LastWriteTime, File.GetLastWriteTime(wf));
                 using (var document = WordprocessingDocument.Open(wf, false))
                 {
                     Assert.Equal("New Creator", document.PackageProperties.Creator);
@@ -107,7 +109,7 @@ namespace SetWordMetadata.Tests
                 Assert.Equal("New Creator", document.PackageProperties.Creator);
                 Assert.Null(document.ExtendedFilePropertiesPart);
             }
-            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), File.GetLastWriteTime(withoutPart));
+            Assert.Equal(LastWriteTime, File.GetLastWriteTime(withoutPart));
             using (var document = WordprocessingDocument.Open(withPart, false))
             {
                 Assert.Equal("New Editor", document.PackageProperties.LastModifiedBy);
