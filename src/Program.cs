@@ -36,7 +36,7 @@ namespace SetWordMetadata
             try
             {
                 // Enumerate the matching file paths
-                IEnumerable<string> wordFiles = Directory.EnumerateFiles(folderPath, values.FileExtension, SearchOption.AllDirectories);
+                IEnumerable<string> wordFiles = Directory.EnumerateFiles(folderPath, values.FileExtension, new EnumerationOptions { RecurseSubdirectories = true, MatchType = MatchType.Win32, AttributesToSkip = 0, IgnoreInaccessible = true });
 
                 // Return the file paths
                 return wordFiles;

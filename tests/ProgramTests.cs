@@ -48,17 +48,21 @@ namespace SetWordMetadata.Tests
         public void EveryMatchingDocumentInFolderAndSubfoldersIsStampedAndKeepsItsTime()
         {
             MakeDocument(Path.Combine(folder, "a.docx"), true);
-            MakeDocument(Path.Combine(folder, "sub", "b.docx"), true);
+            MakeDocument(Path.Combine(folder, "sub", "deeper", "b.docx"), true);
             File.WriteAllText(Path.Combine(folder, "notes.txt"), "");
+            // a subfolder that can't be read is passed over, and the documents found after it are still stamped
+            string locked = Directory.CreateDirectory(Path.Combine(folder, "locked")).FullName;
+            File.SetUnixFileMode(locked, UnixFileMode.None);
 
             var files = EnumerateWordFiles(folder, values).ToList();
+            File.SetUnixFileMode(locked, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             foreach (string wf in files)
             {
                 UpdateMetadata(wf, values);
             }
 
             Assert.Equal(2, files.Count);
-            Assert.Contains(Path.Combine(folder, "sub", "b.docx"), files);
+            Assert.Contains(Path.Combine(folder, "sub", "deeper", "b.docx"), files);
             foreach (string wf in files)
             {
                 Assert.Equal(LastWriteTime, File.GetLastWriteTime(wf));
