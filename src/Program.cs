@@ -1,9 +1,7 @@
 using System.IO;
 using DocumentFormat.OpenXml.Packaging;
-using DocumentFormat.OpenXml.Wordprocessing;
 using DocumentFormat.OpenXml.ExtendedProperties;
 using System;
-using System.Diagnostics.Metrics;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
