@@ -68,20 +68,20 @@ namespace SetWordMetadata
 
                         if (extendedFilePropertiesPart.Properties == null)
                         {
-                            extendedFilePropertiesPart.Properties = new DocumentFormat.OpenXml.ExtendedProperties.Properties();
+                            extendedFilePropertiesPart.Properties = new Properties();
                         }
 
 
                         if (values.Company != null)
                         {
-                            extendedFilePropertiesPart.Properties.Company = new DocumentFormat.OpenXml.ExtendedProperties.Company();
+                            extendedFilePropertiesPart.Properties.Company = new Company();
                             extendedFilePropertiesPart.Properties.Company.Text = values.Company;
                         }
 
 
                         if (values.Manager != null)
                         {
-                            extendedFilePropertiesPart.Properties.Manager = new DocumentFormat.OpenXml.ExtendedProperties.Manager();
+                            extendedFilePropertiesPart.Properties.Manager = new Manager();
                             extendedFilePropertiesPart.Properties.Manager.Text = values.Manager;
                         }
 
@@ -95,7 +95,7 @@ namespace SetWordMetadata
                 File.SetLastWriteTime(filePath, lastModifiedTime);
 
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
                 File.AppendAllText("ErrorsFound.txt", $"File: {filePath}  - {ex.Message}\n");
